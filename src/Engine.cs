@@ -394,6 +394,7 @@ public sealed class Engine
         psi.Environment["PYTHONUNBUFFERED"] = "1";
         psi.Environment.Remove("PYTHONPATH"); psi.Environment.Remove("PYTHONHOME"); psi.Environment.Remove("DEVKITPRO");
         psi.Environment["SM3DL_RELEASE"] = "v" + Version;
+        LastError = LastLine = null;    // the reason is this process's own, never an earlier one's
         Process p;
         try { p = Process.Start(psi)!; }
         catch (Exception ex) { if (quiet) return -1; throw new InstallException($"Could not start {exe}: {ex.Message}"); }
@@ -412,3 +413,20 @@ public sealed class Engine
     }
 
 }
+
+/// The user's choices for one install; the engine fills in what it finds next to the installer.
+public sealed class Options
+{
+    public string Dump { get; set; } = "";
+    public string Work { get; set; } = "";
+    public string? Textures { get; set; }
+    public bool HdTextures { get; set; }
+    public string? HdPak { get; set; }
+    public string? Libuam { get; set; }
+    public string? Shaders { get; set; }
+    public bool NoShaders { get; set; }
+    public string? Source { get; set; }
+}
+
+/// A failure whose message is shown to the user as it is.
+public sealed class InstallException(string message) : Exception(message);

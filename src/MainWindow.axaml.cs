@@ -99,6 +99,7 @@ public partial class MainWindow : Window
 				{
 					TexBox.Text = path;
 					TexOwn.IsChecked = true;
+					UpdateInstall();
 				}
 			}
 		});
