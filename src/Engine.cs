@@ -398,6 +398,7 @@ public sealed class Engine
         Process p;
         try { p = Process.Start(psi)!; }
         catch (Exception ex) { if (quiet) return -1; throw new InstallException($"Could not start {exe}: {ex.Message}"); }
+        using var process = p;    // its handles are released on every way out, a cancel's too
         running = p;
         void Handle(string? l) { if (l is null) return; if (l.Trim().Length > 0) LastLine = l.Trim(); if (l.StartsWith("make_sd: ") || l.StartsWith("fetch: ") || l.StartsWith("template: ")) LastError = l[(l.IndexOf(' ') + 1)..]; onLine(l); }
         p.OutputDataReceived += (_, e) => Handle(e.Data);
@@ -406,9 +407,9 @@ public sealed class Engine
         p.BeginErrorReadLine();
         using (ct.Register(() => { try { p.Kill(entireProcessTree: true); } catch { } }))
             await p.WaitForExitAsync(ct).ContinueWith(_ => { }, CancellationToken.None);
+        running = null;    // cleared before a cancel throws, so Cancel never reaches an ended process
         ct.ThrowIfCancellationRequested();
         p.WaitForExit();
-        running = null;
         return p.ExitCode;
     }
 
