@@ -23,7 +23,7 @@ public sealed class Engine
     {
         get
         {
-            var release = typeof(Engine).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+            var release = typeof(Engine).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
                 .FirstOrDefault(a => a.Key == "Sm3dlRelease")?.Value;
             return (release ?? typeof(Engine).Assembly.GetName().Version?.ToString(3) ?? "1.0.1").TrimStart('v');
         }
