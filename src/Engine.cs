@@ -119,7 +119,7 @@ public sealed class Engine
                 throw new InstallException(LastError ?? $"The build stopped (exit code {rc})" + (LastLine is null ? "" : ": " + LastLine) + ". See the details.");
             StepChanged?.Invoke(step, true);
             var nro = Path.Combine(sd, "switch", "sm3dl", "sm3dl.nro");
-            if (!File.Exists(nro)) throw new InstallException($"The build made no sm3dl.nro: see the details.");
+            if (!File.Exists(nro)) throw new InstallException("The build made no sm3dl.nro: see the details.");
             return sd;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
