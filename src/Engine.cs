@@ -360,7 +360,7 @@ public sealed class Engine
         {
             if (!r.IsSuccessStatusCode)
                 throw new InstallException($"Download failed ({(int)r.StatusCode} {r.ReasonPhrase}): {url}" +
-                    (url.Contains("github.com/Lorlatra/sm3dl-nx") ? " - download it from the release page and put it next to the installer." : ""));
+                    (url.Contains("github.com/" + Repo) ? " - download it from the release page and put it next to the installer." : ""));
             var len = r.Content.Headers.ContentLength;
             using var src = await r.Content.ReadAsStreamAsync(ct);
             using (var dst = File.Create(part))
